@@ -180,7 +180,7 @@ namespace CargoHelicopter
             }
         }
 
-        private static Transform FindDeep(Transform root, string name)
+        internal static Transform FindDeep(Transform root, string name)
         {
             if (root == null)
             {

@@ -139,6 +139,7 @@ namespace CargoHelicopter.Heliport
                 if (!(s_depotF?.GetValue(__instance) is VehicleDepot vehicleDepot1))
                     return false;
                 HeliportStorage.RegisterDepot(vehicleDepot1, component.transform);
+                HeliportDispatch.RegisterDepot(vehicleDepot1, component.transform);
                 int depotKey = ((Mafi.Core.Entities.Entity)vehicleDepot1).Id.Value;
                 if (HeliportBays.SpawnCooldown.TryGetValue(depotKey, out int holdLeft))
                 {

@@ -109,7 +109,7 @@ internal static class HeliportProduction
 
                 s_freshByVehicle[vehicleId] = fresh;
                 HeliApi.SetPayloadHidden(vehicleId, true);
-                HeliApi.MarkFreshSpawn(vehicleId, heightAboveTerrain: height, wattsPerMeterPerTick: 0.001f);
+                HeliApi.MarkFreshSpawn(vehicleId, deckOffset: height, liftTravel: 0.001f);
                 HeliApi.SetJobHeld(vehicleId, true);
                 if (!s_byVehicle.TryAdd(vehicleId, ticket))
                 {

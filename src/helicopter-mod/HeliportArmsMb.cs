@@ -40,8 +40,8 @@ namespace CargoHelicopter.Heliport {
 
 			for (int i = 0; i < ArmCount; i++) {
 				string n = "OH_Arm_L" + (i + 1);
-				m_a[i] = HeliportDispatch.FindDeep(transform, n + "A");
-				m_b[i] = HeliportDispatch.FindDeep(transform, n + "B");
+				m_a[i] = HeliportYard.FindDeep(transform, n + "A");
+				m_b[i] = HeliportYard.FindDeep(transform, n + "B");
 				if (m_a[i] != null) { m_aRest[i] = m_a[i].localRotation; m_aAxis[i] = VerticalLocalAxis(m_a[i]); }
 				if (m_b[i] != null) { m_bRest[i] = m_b[i].localRotation; m_bAxis[i] = VerticalLocalAxis(m_b[i]); }
 			}

@@ -407,8 +407,8 @@ namespace CargoHelicopter.Heliport
                 ? root.TransformPoint(new Vector3(dep.YardAnchorLocal.x,
                     dep.YardSurfaceLocalY, dep.YardAnchorLocal.z)).y
                 : HeliFlightPatch.TerrainSurfaceY(slotXZ.x, slotXZ.z);
-            if (HeliportYard.LayerOf(slot) > 0 &&
-                HeliportYard.TryGetTopY(dep.Ref.Id.Value, slot - 4,
+            if (HeliportYard.LayerOf(dep.Ref.Id.Value, slot) > 0 &&
+                HeliportYard.TryGetTopY(dep.Ref.Id.Value, slot - HeliportYard.GroundSlotCountForDepot(dep.Ref.Id.Value),
                     out float lowerTopY))
                 surfaceY = lowerTopY;
             return surfaceY;
@@ -627,6 +627,17 @@ namespace CargoHelicopter.Heliport
             // idle eligibility: a real idle truck — no job, not paused, not arriving
             bool idle = !trueJob && !emerging && !truck.IsPaused;
 
+            // A produced helicopter, once emerged, picks up the attachment parked for it in the yard.
+            if (!emerging && !s_byHeli.ContainsKey(id) && HeliportProduction.TryGetFresh(id, depotId, out var fresh))
+            {
+                if (fresh.CargoSlot < 0) { HeliportProduction.ConsumeFresh(id, fresh); ClearAllFlags(id); }
+                else if (HeliportYard.IsOwnedVisualStaged(depotId, fresh.CargoSlot, id, 0))
+                    HeliportYard.RequestParkHandoff(depotId, fresh.CargoSlot, id);
+                else if (HeliportYard.IsVisualReady(depotId, fresh.CargoSlot) && HeliportProduction.ConsumeFresh(id, fresh))
+                    s_byHeli[id] = new Heli { State = St.FlyingToYardPickup, DepotId = depotId, YardSlot = fresh.CargoSlot };
+                return;
+            }
+
             Heli h;
             if (!s_byHeli.TryGetValue(id, out h))
             {
@@ -812,6 +823,8 @@ namespace CargoHelicopter.Heliport
                     HeliApi.SetCargoDropRotation(id, root.rotation);
                     HeliApi.SetCargoDropSurface(id, YardDropSurfaceY(root, d, h.YardSlot));
                     HeliApi.SetCargoDrop(id, true);
+                    if (HeliportYard.IsOwnedVisualStaged(depotId, h.YardSlot, id, h.YardKind))
+                        HeliportYard.RequestParkHandoff(depotId, h.YardSlot, id);
                     if (HeliportYard.IsVisualReady(depotId, h.YardSlot))
                     {
                         HeliApi.SetSlingHidden(id, true); // the parked visual takes over
@@ -1017,6 +1030,8 @@ namespace CargoHelicopter.Heliport
                     break;
 
                 case St.DoorOutWait:
+                    if (h.YardSlot >= 0 && HeliportYard.IsOwnedVisualStaged(depotId, h.YardSlot, id, h.YardKind))
+                        HeliportYard.RequestParkHandoff(depotId, h.YardSlot, id);
                     if (d.DoorOpen >= DoorOpenEnough || h.Ticks > DoorStuckTicks)
                     {
                         h.State = St.Exiting; h.Ticks = 0; h.HasDrive = false;
