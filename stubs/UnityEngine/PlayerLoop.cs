@@ -11,7 +11,6 @@ namespace UnityEngine
 
         public static int frameCount { get; internal set; }
 
-        public static float time { get; internal set; }
     }
 
     public static class StandInPlayerLoop
@@ -23,7 +22,6 @@ namespace UnityEngine
         {
             Time.deltaTime = deltaTime;
             Time.frameCount++;
-            Time.time += deltaTime;
             foreach (MonoBehaviour b in behaviours.ToArray())
             {
                 Sync(b, false);
@@ -59,7 +57,6 @@ namespace UnityEngine
         {
             behaviours.Clear();
             Time.frameCount = 0;
-            Time.time = 0f;
             Time.deltaTime = 0f;
         }
 

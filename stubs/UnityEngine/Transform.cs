@@ -53,7 +53,7 @@ namespace UnityEngine
         public Vector3 eulerAngles
         {
             get => rotation.eulerAngles;
-            set => rotation = Quaternion.Euler(value);
+            set => rotation = Quaternion.Euler(value.x, value.y, value.z);
         }
 
         public Vector3 right => rotation * Vector3.right;
@@ -154,7 +154,6 @@ namespace UnityEngine
 
         public Vector3 InverseTransformPoint(Vector3 position) => worldToLocalMatrix.MultiplyPoint3x4(position);
 
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
         {
