@@ -59,9 +59,8 @@ namespace CargoHelicopter.Tests
         public void RefuelLandsWhereItIsThenClearsTheClearance()
         {
             var t = new TestGame();
-            Truck heli = t.AddHeli(100, 100);
+            Truck heli = t.AddAirborneHeli();
             int id = heli.Id.Value;
-            t.RunUntil(() => HeliApi.GetLandingState(id) == HeliApi.Airborne, 200);
             heli.EnqueueJob(new RefuelSelfJob(heli));
             t.Game.Step();
             Assert.True(HeliApi.HasClearance(id));
@@ -76,9 +75,8 @@ namespace CargoHelicopter.Tests
         public void ManagedHelicopterRefuelsWithoutAClearance()
         {
             var t = new TestGame();
-            Truck heli = t.AddHeli(100, 100);
+            Truck heli = t.AddAirborneHeli();
             int id = heli.Id.Value;
-            t.RunUntil(() => HeliApi.GetLandingState(id) == HeliApi.Airborne, 200);
             HeliApi.SetManaged(id, true);
             heli.EnqueueJob(new RefuelSelfJob(heli));
             Assert.True(t.RunUntil(() => HeliApi.HasClearance(id) || !heli.HasTrueJob, 600));
@@ -90,9 +88,8 @@ namespace CargoHelicopter.Tests
         public void StaleRefuelClearanceIsSwept()
         {
             var t = new TestGame();
-            Truck heli = t.AddHeli(100, 100);
+            Truck heli = t.AddAirborneHeli();
             int id = heli.Id.Value;
-            t.RunUntil(() => HeliApi.GetLandingState(id) == HeliApi.Airborne, 200);
             heli.EnqueueJob(new RefuelSelfJob(heli));
             t.Game.Step();
             HeliApi.SetJobHeld(id, true);                  // the refuel job stops answering

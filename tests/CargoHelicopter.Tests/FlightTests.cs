@@ -53,9 +53,8 @@ namespace CargoHelicopter.Tests
         public void PadClearanceLandsOnlyOnceOverThePadAtItsHeight()
         {
             var t = new TestGame();
-            Truck heli = t.AddHeli(100, 100);
+            Truck heli = t.AddAirborneHeli();
             int id = heli.Id.Value;
-            t.RunUntil(() => HeliApi.GetLandingState(id) == HeliApi.Airborne, 200);
             HeliApi.SetLandingClearance(id, 260f, 25f, 200f);
             t.Game.Step(20);
             Assert.Equal(HeliApi.Airborne, HeliApi.GetLandingState(id));
@@ -69,9 +68,8 @@ namespace CargoHelicopter.Tests
         public void StorageLandingIsActiveThenDoneAndHiddenHidesTheModel()
         {
             var t = new TestGame();
-            Truck heli = t.AddHeli(100, 100);
+            Truck heli = t.AddAirborneHeli();
             int id = heli.Id.Value;
-            t.RunUntil(() => HeliApi.GetLandingState(id) == HeliApi.Airborne, 200);
             HeliFlightPatch.BeginStorageLanding(id, new Vector3(200f, 16f, 200f));
             t.Game.Step();
             Assert.True(HeliFlightPatch.IsStorageLandingActive(id));
@@ -93,8 +91,7 @@ namespace CargoHelicopter.Tests
         public void WindChangesWithGameTimeAndDriftsTheAirborneVisual()
         {
             var t = new TestGame();
-            Truck heli = t.AddHeli(100, 100);
-            t.RunUntil(() => HeliApi.GetLandingState(heli.Id.Value) == HeliApi.Airborne, 200);
+            Truck heli = t.AddAirborneHeli();
             float before = HeliWeather.Push;
             t.Game.Step(30);
             Assert.NotEqual(before, HeliWeather.Push);

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using CargoHelicopter;
+using CargoHelicopter.Api;
 using Mafi;
 using Mafi.Core.Entities.Dynamic;
 using Mafi.Core.Vehicles.Trucks;
@@ -30,6 +31,13 @@ namespace CargoHelicopter.Tests
         public static Tile2f At(float x, float y) => new Tile2f(Fix32.FromFloat(x), Fix32.FromFloat(y));
 
         public Truck AddHeli(float x, float y) => Game.AddTruck(Heli, At(x, y));
+
+        public Truck AddAirborneHeli()
+        {
+            Truck heli = AddHeli(100, 100);
+            Assert.True(RunUntil(() => HeliApi.GetLandingState(heli.Id.Value) == HeliApi.Airborne, 200));
+            return heli;
+        }
 
         public bool RunUntil(Func<bool> done, int maxSteps)
         {
