@@ -38,6 +38,7 @@ namespace CargoHelicopter {
 			public bool StorageLanding, StorageDone;
 			public Vector3 StoragePad;
 			public Vector3 SlingRest;
+			public Transform[] Bodies;           // the sling's attachment of each kind, found once
 			public float Sling;                  // paid-out length, metres
 			public bool Grounded, Retracted = true;
 			public int LoadKind, NextKind = -1;
@@ -143,7 +144,9 @@ namespace CargoHelicopter {
 				if (sling == null) return;
 				s_slingById[id] = sling;
 				f.SlingRest = sling.localPosition;
+				f.Bodies = null;
 			}
+			if (f.Bodies == null) f.Bodies = Array.ConvertAll(KindNames, n => HeliportYard.FindDeep(sling, n));
 			bool atJob = truck.HasTrueJob && !truck.IsNavigating;
 			float surface = HeliApi.TryGetCargoDropSurface(id, out float dropY) ? dropY : ground;
 			float reach = Mathf.Max(0f, f.Y + f.SlingRest.y - LoadHeight - surface);
@@ -162,10 +165,8 @@ namespace CargoHelicopter {
 			sling.localPosition = f.SlingRest - new Vector3(0f, f.Sling, 0f);
 			sling.gameObject.SetActive(!HeliApi.IsSlingHidden(id));
 			bool payload = !HeliApi.IsPayloadHidden(id);
-			for (int k = 0; k < KindNames.Length; k++) {
-				Transform body = HeliportYard.FindDeep(sling, KindNames[k]);
-				if (body != null) body.gameObject.SetActive(payload && k == f.LoadKind);
-			}
+			for (int k = 0; k < f.Bodies.Length; k++)
+				if (f.Bodies[k] != null) f.Bodies[k].gameObject.SetActive(payload && k == f.LoadKind);
 		}
 
 		internal static bool IsHeliProto(object proto) => proto is Proto p && HeliportRegistrator.HeliProtos.Contains(p);
