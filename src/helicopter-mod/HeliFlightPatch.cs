@@ -91,8 +91,8 @@ namespace CargoHelicopter {
 			if (float.IsNaN(f.Y)) f.Y = ground;
 			if (HeliApi.ConsumeFreshSpawn(id, out float deckOffset, out float liftTravel)) {
 				f.Emerging = true;
-				f.EmergeTopY = ground + deckOffset;
-				f.Y = f.EmergeTopY - liftTravel;
+				f.Y = ground + deckOffset;
+				f.EmergeTopY = f.Y + liftTravel;
 				HeliApi.SetEmerging(id, true);
 			}
 

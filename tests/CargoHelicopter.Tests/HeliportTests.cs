@@ -37,17 +37,22 @@ namespace CargoHelicopter.Tests
             t1.QueueVehicle(t.Heli);
             t1.QueueVehicle(t.Heli);
             bool emerged = false;
+            Transform[] lifts = { HeliportYard.FindDeep(t.Game.ViewOf(t1).transform, "Tower_Lift_L"), HeliportYard.FindDeep(t.Game.ViewOf(t1).transform, "Tower_Lift_R") };
+            float Lift() => lifts.Sum(l => l.localPosition.y - 6.2f);
+            float maxLift = 0f;
             Assert.True(t.RunUntil(() => Helis(t).Length == 1, 200));
             Truck first = Helis(t)[0];
             Assert.Equal((122f, 125f), (first.Position2f.X.ToFloat(), first.Position2f.Y.ToFloat()));   // lane 1 marker, (-12, -6) m from the pad
-            Assert.True(t.RunUntil(() => (emerged |= HeliApi.IsEmerging(first.Id.Value)) & Helis(t).Length == 2 && HeliApi.GetLandingState(first.Id.Value) == HeliApi.Airborne, 600));
+            Assert.True(t.RunUntil(() => (emerged |= HeliApi.IsEmerging(first.Id.Value)) & (maxLift = Mathf.Max(maxLift, Lift())) >= 0f && Helis(t).Length == 2 && HeliApi.GetLandingState(first.Id.Value) == HeliApi.Airborne, 600));
             Assert.True(emerged);
+            Assert.InRange(maxLift, 6.5f, 7.2f);   // the bay's lift rides the new helicopter up by the lift travel
             string log = t.Log.ToString();
             Assert.Contains("heli " + first.Id.Value + " assigned to line 1", log);
             Assert.Contains("heli " + Helis(t)[1].Id.Value + " assigned to line ", log);
             Assert.True(HeliportYard.IsSlotParked(t1.Id.Value, 0));
             Assert.True(HeliportDispatch.TryGetProductionCapacity(t1.Id.Value, out count, out _));
             Assert.Equal(2, count);
+            Assert.True(t.RunUntil(() => Helis(t).All(h => HeliApi.GetLandingState(h.Id.Value) == HeliApi.Airborne) && Lift() < 0.01f, 300));
         }
 
         [Fact]
