@@ -44,8 +44,8 @@ namespace CargoHelicopter
                 return pose.Position;
             }
             var off = SlotOffset(slot);
-            return root.TransformPoint(
-                new Vector3(anchorLocal.x + off.x, 0, anchorLocal.z + off.z));
+            var local = new Vector3(anchorLocal.x + off.x, 0, anchorLocal.z + off.z);
+            return root != null ? root.TransformPoint(local) : local;
         }
 
         /// <summary>Captures per-slot authored markers from the depot

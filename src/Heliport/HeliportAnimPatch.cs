@@ -25,6 +25,7 @@ namespace CargoHelicopter.Heliport
         private static System.Reflection.FieldInfo? s_depotF;
         private static System.Reflection.FieldInfo? s_vmF;
         private static bool s_logged;
+        private static bool s_failLogged;
         private static float s_logT;
 
         internal sealed class Parts
@@ -273,9 +274,9 @@ namespace CargoHelicopter.Heliport
             }
             catch (System.Exception exception)
             {
-                if (!s_logged)
+                if (!s_failLogged)
                 {
-                    s_logged = true;
+                    s_failLogged = true;
                     Log.Warning("[CargoHelicopter] heliport: anim failed: " + exception.Message);
                 }
             }

@@ -752,7 +752,7 @@ namespace CargoHelicopter.Heliport
                     {
                         h.State = St.HoldingOverDropZone; h.Ticks = 0;
                     }
-                    else if (h.Ticks > 2000) { h.YardSlot = -1; BeginPadApproach(h, id, truck, padW, deckY); h.State = St.ClimbingAboveDepot; h.Ticks = 0; }
+                    else if (h.Ticks > 2000) { HeliportYard.QueueUnpark(depotId, h.YardSlot, id); h.YardSlot = -1; BeginPadApproach(h, id, truck, padW, deckY); h.State = St.ClimbingAboveDepot; h.Ticks = 0; }
                     break;
                 }
                 case St.HoldingOverDropZone:
@@ -792,6 +792,7 @@ namespace CargoHelicopter.Heliport
                             Log.Info("[CargoHelicopter] heliport storage: heli id=" + id
                                      + " yard lost valid ground -> cancelling cosmetic park");
                             HeliApi.SetCargoDrop(id, false);
+                            HeliportYard.QueueUnpark(depotId, h.YardSlot, id);
                             h.YardSlot = -1;
                             BeginPadApproach(h, id, truck, padW, deckY);
                             h.State = St.ClimbingAboveDepot; h.Ticks = 0;
@@ -948,7 +949,7 @@ namespace CargoHelicopter.Heliport
                     break;
                 }
                 case St.DoorInWait:
-                    if (!HeliApi.IsSlingHidden(id))
+                    if (h.YardSlot >= 0 && !HeliApi.IsSlingHidden(id))
                     {
                         // pod handoff incomplete -> never fold from LOWERED
                         if (h.Ticks == 60) Log.Warning("[CargoHelicopter] heliport storage: heli id=" + id
@@ -1108,6 +1109,7 @@ namespace CargoHelicopter.Heliport
                     }
                     else if (h.Ticks > 600)
                     {
+                        if (h.YardSlot >= 0) HeliportYard.QueueUnpark(depotId, h.YardSlot, id);
                         HeliApi.SetSlingHidden(id, false);
                         ReleaseToJob(id, d, truck);   // time cap: never strand a helicopter
                     }
@@ -1132,6 +1134,7 @@ namespace CargoHelicopter.Heliport
                     }
                     else if (h.Ticks > 1800)
                     {
+                        HeliportYard.QueueUnpark(depotId, h.YardSlot, id);
                         HeliApi.SetSlingHidden(id, false);
                         ReleaseToJob(id, d, truck);
                     }

@@ -142,5 +142,17 @@ namespace CargoHelicopter.Tests
             Assert.False(HeliApi.IsHidden(id));
             Assert.True(t.Game.ViewOf(heli).activeSelf);
         }
+
+        [Fact]
+        public void HelicopterWithNoYardSlotGoesStraightToThePadAndIsStored()
+        {
+            var t = new TestGame();
+            VehicleDepot t1 = Place(t, "OpenHeliportT1", 128, 128);
+            t1.QueueVehicle(t.Heli);
+            Assert.True(t.RunUntil(() => t.Log.ToString().Contains("released to job"), 3000));
+            for (int other = 10000; HeliportYard.AllocSlot(t1.Id.Value, other) >= 0; other++) { }
+            Assert.True(t.RunUntil(() => HeliApi.IsHidden(Helis(t)[0].Id.Value), 3000));
+            Assert.Contains("promoted -> pad (yard full, no drop)", t.Log.ToString());
+        }
     }
 }
