@@ -733,7 +733,7 @@ namespace CargoHelicopter
                     return s;
                 }
             }
-            return -1; // đầy
+            return -1; // full
         }
 
         internal static bool IsOwnedBy(int depotId, int slot, int heliId)

@@ -19,7 +19,7 @@ namespace CargoHelicopter.Heliport
             public VehicleDepot Ref;          // set on registration
             public bool RoofMeasured;
             public float RoofMaxY = float.NegativeInfinity;
-            public Vector3 YardAnchorLocal;   // ARCHITECTURE.md §9.1
+            public Vector3 YardAnchorLocal;
             public float YardSurfaceLocalY;   // platform/ground surface in depot local space
             public bool YardIsPlatform;       // anchor found on the CY platform vs ground fallback
             public bool YardResolved;
@@ -57,7 +57,7 @@ namespace CargoHelicopter.Heliport
             public bool HasDrive;
             public int HoldIndex = -1; // holding-fan capacity slot (released as soon as the
                                        // drop ring becomes the helicopter's 'home' station)
-            public int YardSlot = -1;          // ARCHITECTURE.md §9.2 attachment slot
+            public int YardSlot = -1;          // attachment slot
             public int YardKind = -1;          // payload currently parked in that slot
         }
 
@@ -73,7 +73,7 @@ namespace CargoHelicopter.Heliport
         private static readonly Dictionary<int, float> s_idleSince = new Dictionary<int, float>();
         private static readonly Dictionary<int, Vector3> s_holdReservations =
             new Dictionary<int, Vector3>();
-        // Holding fan (§9.4) — regenerated from fixed indices.
+        // Holding fan — regenerated from fixed indices.
         private static readonly Vector3[] HoldingFan = BuildHoldingFan();
         private static Vector3[] BuildHoldingFan()
         {
@@ -223,7 +223,7 @@ namespace CargoHelicopter.Heliport
             }
         }
 
-        // ---- DepotApi extensions hooks ----------------------------------------------
+        // ---- door hooks for the heliport animation --------------------------------
         internal static bool DoorShouldOpen(int depotId)
         {
             return s_depots.TryGetValue(depotId, out var d) && d.DoorOwner >= 0;
@@ -293,7 +293,7 @@ namespace CargoHelicopter.Heliport
                     d.RoofMeasured = true;
                 }
             }
-            // ARCHITECTURE.md §9.1 — ONE empty attachment slot, fixed authored anchor.
+            // ONE empty attachment slot, fixed authored anchor.
             if (!d.YardResolved)
             {
                 d.YardResolved = true;
@@ -780,7 +780,7 @@ namespace CargoHelicopter.Heliport
                 }
                 case St.ParkingCargoVisual:
                 {
-                    // ARCHITECTURE.md §9.2: the runtime manager serializes the slot.
+                    // HeliportYard serializes the slot.
                     if (h.YardSlot >= 0)
                     {
                         int kind = HeliFlightPatch.CurrentLoadKind(id);
@@ -951,7 +951,7 @@ namespace CargoHelicopter.Heliport
                 case St.DoorInWait:
                     if (h.YardSlot >= 0 && !HeliApi.IsSlingHidden(id))
                     {
-                        // pod handoff incomplete -> never fold from LOWERED
+                        // attachment handoff incomplete -> stay on the pad
                         if (h.Ticks == 60) Log.Warning("[CargoHelicopter] heliport storage: heli id=" + id
                                  + " blocked at pad: attachment handoff incomplete");
                         break;
