@@ -1539,11 +1539,10 @@ namespace CargoHelicopter
                 long recordKey = ordered[index];
                 if (!s_recs.TryGetValue(recordKey, out var record)
                     || record.Root == null) { ordered.RemoveAt(index); continue; }
-                float attachmentClearance = -0.02f;
                 float adjustedBottom = float.IsNaN(previousTop)
                     ? (float.IsNaN(supportTop) ? record.SurfaceY : supportTop)
-                    + attachmentClearance
-                    : previousTop + attachmentClearance;
+                    + SeatClearance
+                    : previousTop + SeatClearance;
                 var correctedPosition = record.Root.transform.position
                     + Vector3.up * (adjustedBottom - record.BottomY);
                 record.Root.transform.position = correctedPosition;
@@ -1795,7 +1794,7 @@ namespace CargoHelicopter
             int depotId = (int)(p.Key >> 8);
             // Seat the bounds' bottom on the reported surface, centred on the
             // slot position in XZ.
-            float slotY = p.SurfaceY - 0.02f;
+            float slotY = p.SurfaceY + SeatClearance;
             var suppliedPosition = new Vector3(
                 p.Pos.x - bnd.center.x,
                 slotY - bnd.min.y,

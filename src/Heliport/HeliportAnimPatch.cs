@@ -323,9 +323,9 @@ namespace CargoHelicopter.Heliport
                     slat.Key.localPosition = slat.Value + new UnityEngine.Vector3(0f, drop, 0f);
             }
             if ((UnityEngine.Object)p.LiftL != (UnityEngine.Object)null)
-                p.LiftL.localPosition = p.LiftLRest + new UnityEngine.Vector3(0f, p.LiftCurL / 1f, 0f);
+                p.LiftL.localPosition = p.LiftLRest + new UnityEngine.Vector3(0f, p.LiftCurL / ModelScale, 0f);
             if ((UnityEngine.Object)p.LiftR != (UnityEngine.Object)null)
-                p.LiftR.localPosition = p.LiftRRest + new UnityEngine.Vector3(0f, p.LiftCurR / 1f, 0f);
+                p.LiftR.localPosition = p.LiftRRest + new UnityEngine.Vector3(0f, p.LiftCurR / ModelScale, 0f);
             float degL = HatchOpenDeg * sL;
             float degR = HatchOpenDeg * sR;
             if ((UnityEngine.Object)p.PanelFL != (UnityEngine.Object)null)

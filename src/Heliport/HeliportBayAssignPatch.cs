@@ -47,8 +47,8 @@ namespace CargoHelicopter.Heliport
                 float laneY = -ddx;
                 float b1x = fx;
                 float b1y = fy;
-                float b2x = fx - 5f * laneX;
-                float b2y = fy - 5f * laneY;
+                float b2x = fx - HeliportBays.BaySeparationTiles * laneX;
+                float b2y = fy - HeliportBays.BaySeparationTiles * laneY;
                 bool b1Busy = false, b2Busy = false;
                 IVehiclesManager? vmgr = HeliportBays.VehiclesManagerOf(__instance);
                 if (vmgr != null)

@@ -437,7 +437,7 @@ namespace CargoHelicopter.Heliport
         {
             pad = default(Vector3);
             if (d.Root == null) return false;
-            float deckY = d.Root.position.y + 6.45f;
+            float deckY = d.Root.position.y + HeliportSpawnMarkPatch.DeckTopOffset;
             pad = d.Root.TransformPoint(new Vector3(PadLocal.x, 0f, PadLocal.z));
             pad.y = deckY;
             return true;
@@ -477,7 +477,7 @@ namespace CargoHelicopter.Heliport
             {
                 if (kv.Key == forHeliId) continue;
                 float dx = kv.Value.x - w.x, dz = kv.Value.z - w.z;
-                if (dx * dx + dz * dz < 14f * 14f) return false;
+                if (dx * dx + dz * dz < RotorSeparation * RotorSeparation) return false;
             }
             return true;
         }
@@ -526,10 +526,10 @@ namespace CargoHelicopter.Heliport
                 hi = PickHoldIndex(d, -1, out hw);
                 if (hi < 0) continue;
                 float dx = heliW.x - pad.x, dz = heliW.z - pad.z;
-                float cost = Mathf.Sqrt(dx * dx + dz * dz) / 30f // ~30 m/s cruise
-                             + AssignedCount(kv.Key) * 8.0f
-                             + (d.PadOwner != -1 ? 4f : 0f)
-                             + d.DepartureQueue.Count * 4.0f;
+                float cost = Mathf.Sqrt(dx * dx + dz * dz) / CruiseSpeed
+                             + AssignedCount(kv.Key) * ServiceSecs
+                             + (d.PadOwner != -1 ? PadBusyPenalty : 0f)
+                             + d.DepartureQueue.Count * DepartPenalty;
                 if (cost < bestCost) { bestCost = cost; best = kv.Key; bestHold = hi; bestHoldWorld = hw; }
             }
             return best;
@@ -607,7 +607,7 @@ namespace CargoHelicopter.Heliport
             int id = truck.Id.Value;
             int depotId = depot.Id.Value;
             var d = D(depotId);
-            float deckY = root.position.y + 6.05f;
+            float deckY = root.position.y + HeliportSpawnMarkPatch.MainDeckTopOffset;
             // local -> world transforms (rotation-aware)
             Vector3 padW = root.TransformPoint(new Vector3(PadLocal.x, 0f, PadLocal.z));
             padW.y = deckY;
