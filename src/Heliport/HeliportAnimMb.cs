@@ -6,13 +6,13 @@ namespace CargoHelicopter.Heliport
     {
         private HeliportAnimPatch.Parts? m_parts;
 
-        internal void Bind(HeliportAnimPatch.Parts parts) => this.m_parts = parts;
+        internal void Bind(HeliportAnimPatch.Parts parts) => m_parts = parts;
 
         private void Update()
         {
-            if (this.m_parts == null)
+            if (m_parts == null)
                 return;
-            HeliportAnimPatch.ApplyFrame(this.m_parts, this.transform, Time.deltaTime);
+            HeliportAnimPatch.ApplyFrame(m_parts, transform, Time.deltaTime);
         }
     }
 }

@@ -6,6 +6,8 @@ using CargoHelicopter.Api;
 using HarmonyLib;
 using Mafi;
 using Mafi.Core.Buildings.VehicleDepots;
+using Mafi.Core.Vehicles;
+using Mafi.Core.Vehicles.Trucks;
 using Mafi.Unity;
 using UnityEngine;
 
@@ -21,9 +23,9 @@ namespace CargoHelicopter.Heliport
         private const float HatchOpenDeg = 104f;
         private const float OpenRadiusTiles = 14f;
 
-        private static System.Type? s_mbType;
-        private static System.Reflection.FieldInfo? s_depotF;
-        private static System.Reflection.FieldInfo? s_vmF;
+        private static Type? s_mbType;
+        private static FieldInfo? s_depotF;
+        private static FieldInfo? s_vmF;
         private static bool s_logged;
         private static bool s_failLogged;
         private static float s_logT;
@@ -46,102 +48,102 @@ namespace CargoHelicopter.Heliport
             public Transform LiftL     = null!, LiftR     = null!;
             public Vector3 DoorRest, LiftLRest, LiftRRest;
             public float DoorTravel;
-            public UnityEngine.Quaternion PflRest, PblRest, PfrRest, PbrRest;
+            public Quaternion PflRest, PblRest, PfrRest, PbrRest;
 
             public readonly List<KeyValuePair<Transform, Vector3>> DoorSlats = new List<KeyValuePair<Transform, Vector3>>();
         }
 
-        private static readonly System.Collections.Generic.Dictionary<int, int> s_holdTtl = new System.Collections.Generic.Dictionary<int, int>();
-        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<object, Parts> s_parts = new System.Runtime.CompilerServices.ConditionalWeakTable<object, Parts>();
+        private static readonly Dictionary<int, int> s_holdTtl = new Dictionary<int, int>();
+        private static readonly ConditionalWeakTable<object, Parts> s_parts = new ConditionalWeakTable<object, Parts>();
 
-        private static System.Reflection.MethodBase TargetMethod()
+        private static MethodBase TargetMethod()
         {
-            s_mbType = HarmonyLib.AccessTools.TypeByName("Mafi.Unity.Buildings.VehicleDepotMb");
-            if (!(s_mbType == (System.Type)null))
-                return (System.Reflection.MethodBase)HarmonyLib.AccessTools.Method(s_mbType, "Mafi.Unity.Entities.IEntityMbWithSyncUpdate.SyncUpdate", (System.Type[])null, (System.Type[])null);
-            return (System.Reflection.MethodBase)null;
+            s_mbType = AccessTools.TypeByName("Mafi.Unity.Buildings.VehicleDepotMb");
+            if (s_mbType != null)
+                return AccessTools.Method(s_mbType, "Mafi.Unity.Entities.IEntityMbWithSyncUpdate.SyncUpdate");
+            return null;
         }
 
         private static bool Prefix(object __instance)
         {
             try
             {
-                UnityEngine.Component component = __instance as UnityEngine.Component;
-                if ((UnityEngine.Object)component == (UnityEngine.Object)null)
+                Component component = __instance as Component;
+                if (component == null)
                     return true;
-                Parts orCreateValue = s_parts.GetOrCreateValue(__instance);
-                if (!orCreateValue.Checked)
+                Parts parts = s_parts.GetOrCreateValue(__instance);
+                if (!parts.Checked)
                 {
-                    orCreateValue.Checked = true;
-                    UnityEngine.Transform transform = component.transform;
-                    orCreateValue.Door = FindDeep(transform, "Garage_RollDoor");
-                    orCreateValue.Has = (UnityEngine.Object)orCreateValue.Door != (UnityEngine.Object)null;
-                    if (orCreateValue.Has)
+                    parts.Checked = true;
+                    Transform transform = component.transform;
+                    parts.Door = FindDeep(transform, "Garage_RollDoor");
+                    parts.Has = parts.Door != null;
+                    if (parts.Has)
                     {
-                        orCreateValue.PanelFL = FindDeep(transform, "Tower_PanelF_L");
-                        orCreateValue.PanelBL = FindDeep(transform, "Tower_PanelB_L");
-                        orCreateValue.PanelFR = FindDeep(transform, "Tower_PanelF_R");
-                        orCreateValue.PanelBR = FindDeep(transform, "Tower_PanelB_R");
-                        orCreateValue.LiftL = FindDeep(transform, "Tower_Lift_L");
-                        orCreateValue.LiftR = FindDeep(transform, "Tower_Lift_R");
-                        orCreateValue.DoorRest = orCreateValue.Door.localPosition;
-                        orCreateValue.DoorTravel = ((UnityEngine.Component)orCreateValue.Door).GetComponentInChildren<UnityEngine.Renderer>() is UnityEngine.Renderer renderer ? (renderer.bounds.size.y / Mathf.Max(0.01f, orCreateValue.Door.lossyScale.y) + .1f) : 5.7f;
-                        orCreateValue.DoorSlats.Clear();
-                        if ((UnityEngine.Object)orCreateValue.Door.parent != (UnityEngine.Object)null)
+                        parts.PanelFL = FindDeep(transform, "Tower_PanelF_L");
+                        parts.PanelBL = FindDeep(transform, "Tower_PanelB_L");
+                        parts.PanelFR = FindDeep(transform, "Tower_PanelF_R");
+                        parts.PanelBR = FindDeep(transform, "Tower_PanelB_R");
+                        parts.LiftL = FindDeep(transform, "Tower_Lift_L");
+                        parts.LiftR = FindDeep(transform, "Tower_Lift_R");
+                        parts.DoorRest = parts.Door.localPosition;
+                        parts.DoorTravel = parts.Door.GetComponentInChildren<Renderer>() is Renderer renderer ? (renderer.bounds.size.y / Mathf.Max(0.01f, parts.Door.lossyScale.y) + .1f) : 5.7f;
+                        parts.DoorSlats.Clear();
+                        if (parts.Door.parent != null)
                         {
-                            foreach (UnityEngine.Transform transform2 in orCreateValue.Door.parent)
+                            foreach (Transform child in parts.Door.parent)
                             {
-                                if (transform2.name != null && transform2.name.StartsWith("Garage_DoorSlat"))
-                                    orCreateValue.DoorSlats.Add(new System.Collections.Generic.KeyValuePair<UnityEngine.Transform, UnityEngine.Vector3>(transform2, transform2.localPosition));
+                                if (child.name != null && child.name.StartsWith("Garage_DoorSlat"))
+                                    parts.DoorSlats.Add(new KeyValuePair<Transform, Vector3>(child, child.localPosition));
                             }
                         }
-                        if ((UnityEngine.Object)orCreateValue.LiftL != (UnityEngine.Object)null)
-                            orCreateValue.LiftLRest = orCreateValue.LiftL.localPosition;
-                        if ((UnityEngine.Object)orCreateValue.LiftR != (UnityEngine.Object)null)
-                            orCreateValue.LiftRRest = orCreateValue.LiftR.localPosition;
-                        if ((UnityEngine.Object)orCreateValue.PanelFL != (UnityEngine.Object)null)
-                            orCreateValue.PflRest = orCreateValue.PanelFL.localRotation;
-                        if ((UnityEngine.Object)orCreateValue.PanelBL != (UnityEngine.Object)null)
-                            orCreateValue.PblRest = orCreateValue.PanelBL.localRotation;
-                        if ((UnityEngine.Object)orCreateValue.PanelFR != (UnityEngine.Object)null)
-                            orCreateValue.PfrRest = orCreateValue.PanelFR.localRotation;
-                        if ((UnityEngine.Object)orCreateValue.PanelBR != (UnityEngine.Object)null)
-                            orCreateValue.PbrRest = orCreateValue.PanelBR.localRotation;
-                        (((UnityEngine.Component)component).gameObject.GetComponent<HeliportAnimMb>() ?? ((UnityEngine.Component)component).gameObject.AddComponent<HeliportAnimMb>()).Bind(orCreateValue);
+                        if (parts.LiftL != null)
+                            parts.LiftLRest = parts.LiftL.localPosition;
+                        if (parts.LiftR != null)
+                            parts.LiftRRest = parts.LiftR.localPosition;
+                        if (parts.PanelFL != null)
+                            parts.PflRest = parts.PanelFL.localRotation;
+                        if (parts.PanelBL != null)
+                            parts.PblRest = parts.PanelBL.localRotation;
+                        if (parts.PanelFR != null)
+                            parts.PfrRest = parts.PanelFR.localRotation;
+                        if (parts.PanelBR != null)
+                            parts.PbrRest = parts.PanelBR.localRotation;
+                        (component.gameObject.GetComponent<HeliportAnimMb>() ?? component.gameObject.AddComponent<HeliportAnimMb>()).Bind(parts);
                         if (!s_logged)
                         {
                             s_logged = true;
-                            Log.Info("[CargoHelicopter] heliport: anim: bound heliport moving parts (door=" + ((UnityEngine.Object)orCreateValue.Door != (UnityEngine.Object)null).ToString() + " liftL=" + ((UnityEngine.Object)orCreateValue.LiftL != (UnityEngine.Object)null).ToString() + " panelFL=" + ((UnityEngine.Object)orCreateValue.PanelFL != (UnityEngine.Object)null).ToString() + ")");
+                            Log.Info("[CargoHelicopter] heliport: anim: bound heliport moving parts (door=" + (parts.Door != null).ToString() + " liftL=" + (parts.LiftL != null).ToString() + " panelFL=" + (parts.PanelFL != null).ToString() + ")");
                         }
                         try
                         {
-                            if (HeliportAnimPatch.s_depotF == (FieldInfo)null)
-                                HeliportAnimPatch.s_depotF = AccessTools.Field(HeliportAnimPatch.s_mbType, "m_depot");
-                            if (HeliportAnimPatch.s_depotF?.GetValue(__instance) is VehicleDepot vehicleDepot)
+                            if (s_depotF == null)
+                                s_depotF = AccessTools.Field(s_mbType, "m_depot");
+                            if (s_depotF?.GetValue(__instance) is VehicleDepot vehicleDepot)
                             {
-                                UnityEngine.Transform calSelfTf = component.transform;
-                                UnityEngine.Vector3 calT2ToLocal(Tile2f t2) => calSelfTf.InverseTransformPoint(new UnityEngine.Vector3(t2.X.ToFloat() * 2f, calSelfTf.position.y, t2.Y.ToFloat() * 2f));
-                                UnityEngine.Vector3 calSpawn = calT2ToLocal((vehicleDepot).SpawnPosition);
-                                UnityEngine.Vector3 calDrive = calT2ToLocal((vehicleDepot).SpawnDrivePosition);
-                                UnityEngine.Vector3 calDespawn = calT2ToLocal((vehicleDepot).DespawnPosition);
+                                Transform calSelfTf = component.transform;
+                                Vector3 calT2ToLocal(Tile2f t2) => calSelfTf.InverseTransformPoint(new Vector3(t2.X.ToFloat() * 2f, calSelfTf.position.y, t2.Y.ToFloat() * 2f));
+                                Vector3 calSpawn = calT2ToLocal(vehicleDepot.SpawnPosition);
+                                Vector3 calDrive = calT2ToLocal(vehicleDepot.SpawnDrivePosition);
+                                Vector3 calDespawn = calT2ToLocal(vehicleDepot.DespawnPosition);
                                 Log.Info("[CargoHelicopter] heliport: calib: spawnL=(" + calSpawn.x.ToString("F1") + "," + calSpawn.z.ToString("F1") + ") driveL=(" + calDrive.x.ToString("F1") + "," + calDrive.z.ToString("F1") + ") despawnL=(" + calDespawn.x.ToString("F1") + "," + calDespawn.z.ToString("F1") + ") rotY=" + calSelfTf.eulerAngles.y.ToString("F0"));
                             }
                         }
-                        catch (System.Exception exception)
+                        catch (Exception exception)
                         {
                             Log.Warning("[CargoHelicopter] heliport: calib failed: " + exception.Message);
                         }
                     }
                 }
-                if (!orCreateValue.Has)
+                if (!parts.Has)
                     return true;
-                if (s_depotF == (FieldInfo)null)
+                if (s_depotF == null)
                     s_depotF = AccessTools.Field(s_mbType, "m_depot");
-                if (!(s_depotF?.GetValue(__instance) is VehicleDepot vehicleDepot1))
+                if (!(s_depotF?.GetValue(__instance) is VehicleDepot depot))
                     return false;
-                HeliportStorage.RegisterDepot(vehicleDepot1, component.transform);
-                HeliportDispatch.RegisterDepot(vehicleDepot1, component.transform);
-                int depotKey = ((Mafi.Core.Entities.Entity)vehicleDepot1).Id.Value;
+                HeliportStorage.RegisterDepot(depot, component.transform);
+                HeliportDispatch.RegisterDepot(depot, component.transform);
+                int depotKey = depot.Id.Value;
                 if (HeliportBays.SpawnCooldown.TryGetValue(depotKey, out int holdLeft))
                 {
                     if (holdLeft > 1)
@@ -153,43 +155,43 @@ namespace CargoHelicopter.Heliport
                 float nearD2 = float.MaxValue;
                 int nearState = -1;
                 bool bayL = false, bayR = false;
-                int liH1 = -1, liH2 = -1;
-                if (HeliportAnimPatch.s_vmF == (FieldInfo)null)
-                    HeliportAnimPatch.s_vmF = AccessTools.Field(typeof(VehicleDepotBase), "m_vehiclesManager");
-                if (HeliportAnimPatch.s_vmF?.GetValue((object)vehicleDepot1) is Mafi.Core.Vehicles.IVehiclesManager vehiclesManager)
+                int heliIdL = -1, heliIdR = -1;
+                if (s_vmF == null)
+                    s_vmF = AccessTools.Field(typeof(VehicleDepotBase), "m_vehiclesManager");
+                if (s_vmF?.GetValue(depot) is IVehiclesManager vehiclesManager)
                 {
-                    Tile2f spawnPos = ((VehicleDepotBase)vehicleDepot1).SpawnPosition;
+                    Tile2f spawnPos = depot.SpawnPosition;
                     float sx = spawnPos.X.ToFloat(), sy = spawnPos.Y.ToFloat();
-                    foreach (Mafi.Core.Vehicles.Trucks.Truck truck in vehiclesManager.Trucks)
+                    foreach (Truck truck in vehiclesManager.Trucks)
                     {
                         if (!truck.IsSpawned)
                             continue;
-                        if (!((VehicleDepotBase) vehicleDepot1).Prototype.BuildableEntities.Contains((Mafi.Core.Entities.Dynamic.DynamicGroundEntityProto) truck.Prototype))
+                        if (!depot.Prototype.BuildableEntities.Contains(truck.Prototype))
                             continue;
                         ++helis;
-                        int id = ((Mafi.Core.Entities.Entity) truck).Id.Value;
+                        int id = truck.Id.Value;
                         Tile2f pos = truck.Position2f;
                         float dx = pos.X.ToFloat() - sx, dy = pos.Y.ToFloat() - sy;
                         float d2 = dx * dx + dy * dy;
-                        if ((double) d2 < (double) nearD2)
+                        if (d2 < nearD2)
                         {
                             nearD2 = d2;
                             nearState = HeliApi.GetLandingState(id);
                         }
                         bool emerging = HeliportBays.IsEmerging(id);
-                        if (emerging && (double) d2 <= 100.0)
+                        if (emerging && d2 <= 100f)
                         {
                             if (HeliApi.TryGetWorldPos(id, out float wxh, out float wyh, out float wzh))
                             {
-                                if (component.transform.InverseTransformPoint(new Vector3(wxh, wyh, wzh)).x >= 0.0)
+                                if (component.transform.InverseTransformPoint(new Vector3(wxh, wyh, wzh)).x >= 0f)
                                 {
                                     bayL = true;
-                                    liH1 = id;
+                                    heliIdL = id;
                                 }
                                 else
                                 {
                                     bayR = true;
-                                    liH2 = id;
+                                    heliIdR = id;
                                 }
                             }
                             else if (HeliportBays.LastBay.TryGetValue(depotKey, out int lastBayGuess))
@@ -197,28 +199,28 @@ namespace CargoHelicopter.Heliport
                                 if (lastBayGuess == 0)
                                 {
                                     bayL = true;
-                                    liH1 = id;
+                                    heliIdL = id;
                                 }
                                 else
                                 {
                                     bayR = true;
-                                    liH2 = id;
+                                    heliIdR = id;
                                 }
                             }
                             else
                             {
                                 bayL = true;
-                                liH1 = id;
+                                heliIdL = id;
                             }
                         }
                         try
                         {
-                            HeliportStorage.Tick(vehicleDepot1, component.transform, truck, emerging);
+                            HeliportStorage.Tick(depot, component.transform, truck, emerging);
                         }
                         catch
                         {
                         }
-                        if (emerging && (double) d2 <= 100.0 && !s_holdTtl.ContainsKey(id))
+                        if (emerging && d2 <= 100f && !s_holdTtl.ContainsKey(id))
                         {
                             try
                             {
@@ -231,10 +233,10 @@ namespace CargoHelicopter.Heliport
                                 continue;
                             }
                         }
-                        if (s_holdTtl.TryGetValue(id, out int ttt))
+                        if (s_holdTtl.TryGetValue(id, out int ttl))
                         {
-                            --ttt;
-                            if (!emerging || ttt <= 0)
+                            --ttl;
+                            if (!emerging || ttl <= 0)
                             {
                                 try
                                 {
@@ -247,32 +249,32 @@ namespace CargoHelicopter.Heliport
                                 s_holdTtl.Remove(id);
                             }
                             else
-                                s_holdTtl[id] = ttt;
+                                s_holdTtl[id] = ttl;
                         }
                     }
                 }
-                float nearest = nearD2 == float.MaxValue ? 9999f : UnityEngine.Mathf.Sqrt(nearD2);
-                bool busy = ((VehicleDepotBase) vehicleDepot1).VehicleJobsCount > 0 || ((VehicleDepotBase) vehicleDepot1).CurrentlyBuildVehicle.HasValue ? true : ((VehicleDepotBase) vehicleDepot1).VehicleConstructionProgress.HasValue;
+                float nearest = nearD2 == float.MaxValue ? 9999f : Mathf.Sqrt(nearD2);
+                bool busy = depot.VehicleJobsCount > 0 || depot.CurrentlyBuildVehicle.HasValue || depot.VehicleConstructionProgress.HasValue;
                 if (busy)
-                    orCreateValue.BusyHold = 15f;
-                else if ((double) orCreateValue.BusyHold > 0.0)
-                    --orCreateValue.BusyHold;
-                bool doorOpen = busy || (double) orCreateValue.BusyHold > 0.0;
-                orCreateValue.OpenL = bayL;
-                orCreateValue.OpenR = bayR;
-                orCreateValue.DoorOpen = HeliportStorage.DoorShouldOpen(depotKey);
-                HeliportStorage.ReportDoorOpen(depotKey, orCreateValue.DoorCur);
-                orCreateValue.HeliIdL = liH1;
-                orCreateValue.HeliIdR = liH2;
+                    parts.BusyHold = 15f;
+                else if (parts.BusyHold > 0f)
+                    --parts.BusyHold;
+                bool doorOpen = busy || parts.BusyHold > 0f;
+                parts.OpenL = bayL;
+                parts.OpenR = bayR;
+                parts.DoorOpen = HeliportStorage.DoorShouldOpen(depotKey);
+                HeliportStorage.ReportDoorOpen(depotKey, parts.DoorCur);
+                parts.HeliIdL = heliIdL;
+                parts.HeliIdR = heliIdR;
                 s_logT += .05f;
-                if ((double) s_logT > 2.0)
+                if (s_logT > 2f)
                 {
                     s_logT = 0f;
-                    Log.Info("[CargoHelicopter] heliport: anim: helis=" + helis.ToString() + " nearest=" + nearest.ToString("F1") + "t state=" + nearState.ToString() + " bayL=" + bayL.ToString() + " bayR=" + bayR.ToString() + " busy=" + doorOpen.ToString() + " tL=" + orCreateValue.CurL.ToString("F2") + " tR=" + orCreateValue.CurR.ToString("F2") + " liftL=" + orCreateValue.LiftCurL.ToString("F1") + " liftR=" + orCreateValue.LiftCurR.ToString("F1"));
+                    Log.Info("[CargoHelicopter] heliport: anim: helis=" + helis.ToString() + " nearest=" + nearest.ToString("F1") + "t state=" + nearState.ToString() + " bayL=" + bayL.ToString() + " bayR=" + bayR.ToString() + " busy=" + doorOpen.ToString() + " tL=" + parts.CurL.ToString("F2") + " tR=" + parts.CurR.ToString("F2") + " liftL=" + parts.LiftCurL.ToString("F1") + " liftR=" + parts.LiftCurR.ToString("F1"));
                 }
                 return false;
             }
-            catch (System.Exception exception)
+            catch (Exception exception)
             {
                 if (!s_failLogged)
                 {
@@ -283,60 +285,59 @@ namespace CargoHelicopter.Heliport
             return true;
         }
 
-        private static UnityEngine.Transform? FindDeep(UnityEngine.Transform t, string name)
+        private static Transform? FindDeep(Transform t, string name)
         {
             if (t.name == name || t.name.StartsWith(name))
                 return t;
             for (int index = 0; index < t.childCount; ++index)
             {
-                UnityEngine.Transform deep = FindDeep(t.GetChild(index), name);
-                if ((UnityEngine.Object)deep != (UnityEngine.Object)null)
+                Transform deep = FindDeep(t.GetChild(index), name);
+                if (deep != null)
                     return deep;
             }
-            return (UnityEngine.Transform)null;
+            return null;
         }
 
-        internal static void ApplyFrame(Parts p, UnityEngine.Transform root, float dt)
+        internal static void ApplyFrame(Parts p, Transform root, float dt)
         {
-            if (!p.Has || (double)dt <= 0.0)
+            if (!p.Has || dt <= 0f)
                 return;
-            p.CurL = UnityEngine.Mathf.MoveTowards(p.CurL, p.OpenL ? 1f : 0f, dt / .8f);
-            p.CurR = UnityEngine.Mathf.MoveTowards(p.CurR, p.OpenR ? 1f : 0f, dt / .8f);
-            p.DoorCur = UnityEngine.Mathf.MoveTowards(p.DoorCur, p.DoorOpen ? 1f : 0f, dt / 1.2f);
+            p.CurL = Mathf.MoveTowards(p.CurL, p.OpenL ? 1f : 0f, dt / .8f);
+            p.CurR = Mathf.MoveTowards(p.CurR, p.OpenR ? 1f : 0f, dt / .8f);
+            p.DoorCur = Mathf.MoveTowards(p.DoorCur, p.DoorOpen ? 1f : 0f, dt / 1.2f);
             float upY = root.position.y;
             float liftTargetL = LiftTargetFor(p.HeliIdL, upY);
             float liftTargetR = LiftTargetFor(p.HeliIdR, upY);
-            float liftRateL = liftTargetL > (double)p.LiftCurL ? 12f : 3.6f;
-            float liftRateR = liftTargetR > (double)p.LiftCurR ? 12f : 3.6f;
-            p.LiftCurL = UnityEngine.Mathf.MoveTowards(p.LiftCurL, liftTargetL, liftRateL * dt);
-            p.LiftCurR = UnityEngine.Mathf.MoveTowards(p.LiftCurR, liftTargetR, liftRateR * dt);
+            float liftRateL = liftTargetL > p.LiftCurL ? 12f : 3.6f;
+            float liftRateR = liftTargetR > p.LiftCurR ? 12f : 3.6f;
+            p.LiftCurL = Mathf.MoveTowards(p.LiftCurL, liftTargetL, liftRateL * dt);
+            p.LiftCurR = Mathf.MoveTowards(p.LiftCurR, liftTargetR, liftRateR * dt);
             float sL = p.CurL * p.CurL * (3f - 2f * p.CurL);
             float sR = p.CurR * p.CurR * (3f - 2f * p.CurR);
             float dSm = p.DoorCur * p.DoorCur * (3f - 2f * p.DoorCur);
             float drop = p.DoorTravel * dSm;
-            if ((UnityEngine.Object)p.Door != (UnityEngine.Object)null)
-                p.Door.localPosition = p.DoorRest + new UnityEngine.Vector3(0f, drop, 0f);
+            if (p.Door != null)
+                p.Door.localPosition = p.DoorRest + new Vector3(0f, drop, 0f);
             for (int i = 0; i < p.DoorSlats.Count; ++i)
             {
                 KeyValuePair<Transform, Vector3> slat = p.DoorSlats[i];
-                if ((UnityEngine.Object)slat.Key != (UnityEngine.Object)null)
-                    slat.Key.localPosition = slat.Value + new UnityEngine.Vector3(0f, drop, 0f);
+                if (slat.Key != null)
+                    slat.Key.localPosition = slat.Value + new Vector3(0f, drop, 0f);
             }
-            if ((UnityEngine.Object)p.LiftL != (UnityEngine.Object)null)
-                p.LiftL.localPosition = p.LiftLRest + new UnityEngine.Vector3(0f, p.LiftCurL / ModelScale, 0f);
-            if ((UnityEngine.Object)p.LiftR != (UnityEngine.Object)null)
-                p.LiftR.localPosition = p.LiftRRest + new UnityEngine.Vector3(0f, p.LiftCurR / ModelScale, 0f);
+            if (p.LiftL != null)
+                p.LiftL.localPosition = p.LiftLRest + new Vector3(0f, p.LiftCurL / ModelScale, 0f);
+            if (p.LiftR != null)
+                p.LiftR.localPosition = p.LiftRRest + new Vector3(0f, p.LiftCurR / ModelScale, 0f);
             float degL = HatchOpenDeg * sL;
             float degR = HatchOpenDeg * sR;
-            if ((UnityEngine.Object)p.PanelFL != (UnityEngine.Object)null)
-                p.PanelFL.localRotation = p.PflRest * UnityEngine.Quaternion.Euler(-degL, 0f, 0f);
-            if ((UnityEngine.Object)p.PanelBL != (UnityEngine.Object)null)
-                p.PanelBL.localRotation = p.PblRest * UnityEngine.Quaternion.Euler(degL, 0f, 0f);
-            if ((UnityEngine.Object)p.PanelFR != (UnityEngine.Object)null)
-                p.PanelFR.localRotation = p.PfrRest * UnityEngine.Quaternion.Euler(-degR, 0f, 0f);
-            if (!((UnityEngine.Object)p.PanelBR != (UnityEngine.Object)null))
-                return;
-            p.PanelBR.localRotation = p.PbrRest * UnityEngine.Quaternion.Euler(degR, 0f, 0f);
+            if (p.PanelFL != null)
+                p.PanelFL.localRotation = p.PflRest * Quaternion.Euler(-degL, 0f, 0f);
+            if (p.PanelBL != null)
+                p.PanelBL.localRotation = p.PblRest * Quaternion.Euler(degL, 0f, 0f);
+            if (p.PanelFR != null)
+                p.PanelFR.localRotation = p.PfrRest * Quaternion.Euler(-degR, 0f, 0f);
+            if (p.PanelBR != null)
+                p.PanelBR.localRotation = p.PbrRest * Quaternion.Euler(degR, 0f, 0f);
         }
 
         private static float LiftTargetFor(int heliId, float rootY)
@@ -345,7 +346,7 @@ namespace CargoHelicopter.Heliport
                 return 0f;
             if (!HeliApi.TryGetWorldPos(heliId, out float _, out float wy, out float _))
                 return 0f;
-            return UnityEngine.Mathf.Clamp(wy - rootY - DeckTopY, 0f, LiftTravel);
+            return Mathf.Clamp(wy - rootY - DeckTopY, 0f, LiftTravel);
         }
     }
 }

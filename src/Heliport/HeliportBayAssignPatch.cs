@@ -12,7 +12,7 @@ using Mafi.Core.Vehicles.Trucks;
 
 namespace CargoHelicopter.Heliport
 {
-    [HarmonyLib.HarmonyPatch(typeof(VehicleDepotBase), "SpawnVehicle")]
+    [HarmonyPatch(typeof(VehicleDepotBase), "SpawnVehicle")]
     internal static class HeliportBayAssignPatch
     {
         private static MethodInfo? s_teleport;
@@ -24,11 +24,11 @@ namespace CargoHelicopter.Heliport
             {
                 if (vehicle == null)
                     return;
-                if (!HeliportRegistrator.HeliProtos.Contains(((DrivingEntity)vehicle).Prototype))
+                if (!HeliportRegistrator.HeliProtos.Contains(vehicle.Prototype))
                     return;
-                int depotId = ((Entity)__instance).Id.Value;
+                int depotId = __instance.Id.Value;
                 HeliportBays.SpawnCooldown[depotId] = HeliportBays.BuildCooldownTicks;
-                if (!((DynamicGroundEntity)vehicle).IsSpawned)
+                if (!vehicle.IsSpawned)
                     return;
                 Tile2f orientTile = __instance.SpawnDrivePosition;
                 float fx = orientTile.X.ToFloat();
@@ -57,7 +57,7 @@ namespace CargoHelicopter.Heliport
                     {
                         if (!t.IsSpawned || t == vehicle)
                             continue;
-                        if (!HeliportBays.IsEmerging(((Entity)t).Id.Value))
+                        if (!HeliportBays.IsEmerging(t.Id.Value))
                             continue;
                         Tile2f pos = t.Position2f;
                         float ox = pos.X.ToFloat(), oy = pos.Y.ToFloat();
@@ -83,14 +83,14 @@ namespace CargoHelicopter.Heliport
                         s_teleport = AccessTools.Method(typeof(DynamicGroundEntity), "TeleportTo");
                     s_teleport?.Invoke(vehicle, new object[] { new Tile2f(Fix32.FromFloat(b2x), Fix32.FromFloat(b2y)), null });
                 }
-                Mafi.Log.Info("[CargoHelicopter] heliport: heli id=" + ((Entity)vehicle).Id.Value + " assigned to bay 0" + (pick + 1) + " (bay1Busy=" + b1Busy + " bay2Busy=" + b2Busy + ")");
+                Log.Info("[CargoHelicopter] heliport: heli id=" + vehicle.Id.Value + " assigned to bay 0" + (pick + 1) + " (bay1Busy=" + b1Busy + " bay2Busy=" + b2Busy + ")");
             }
             catch (Exception ex)
             {
                 if (!s_warned)
                 {
                     s_warned = true;
-                    Mafi.Log.Warning("[CargoHelicopter] heliport: bay assign failed: " + ex.Message);
+                    Log.Warning("[CargoHelicopter] heliport: bay assign failed: " + ex.Message);
                 }
             }
         }

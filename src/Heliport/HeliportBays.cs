@@ -25,7 +25,7 @@ namespace CargoHelicopter.Heliport
 
         internal static IVehiclesManager? VehiclesManagerOf(VehicleDepotBase depot)
         {
-            if ((object)s_vmF is null)
+            if (s_vmF is null)
                 s_vmF = AccessTools.Field(typeof(VehicleDepotBase), "m_vehiclesManager");
             return s_vmF?.GetValue(depot) as IVehiclesManager;
         }
@@ -42,7 +42,7 @@ namespace CargoHelicopter.Heliport
             {
                 if (!t.IsSpawned) continue;
                 if (!depot.Prototype.BuildableEntities.Contains(t.Prototype)) continue;
-                int id = ((Entity)t).Id.Value;
+                int id = t.Id.Value;
                 if (!IsEmerging(id)) continue;
                 Tile2f pos = t.Position2f;
                 float dx = pos.X.ToFloat() - sx, dy = pos.Y.ToFloat() - sy;
@@ -53,7 +53,7 @@ namespace CargoHelicopter.Heliport
         }
     }
 
-    [HarmonyLib.HarmonyPatch(typeof(VehicleDepotBase), "CanFinalizeVehicleBuildAndAddToWorld")]
+    [HarmonyPatch(typeof(VehicleDepotBase), "CanFinalizeVehicleBuildAndAddToWorld")]
     internal static class HeliportBuildGatePatch
     {
         private static void Postfix(VehicleDepotBase __instance, ref bool __result)
@@ -62,7 +62,7 @@ namespace CargoHelicopter.Heliport
             {
                 if (!__result)
                     return;
-                int depotId = ((Entity)__instance).Id.Value;
+                int depotId = __instance.Id.Value;
                 if (HeliportBays.SpawnCooldown.TryGetValue(depotId, out int cd) && cd > 0)
                 {
                     __result = false;

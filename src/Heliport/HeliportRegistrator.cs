@@ -150,7 +150,7 @@ public class HeliportRegistrator : IModData
 [HarmonyPatch(typeof(VehiclesManager), "DestroyVehicle")]
 internal static class HeliVehicleDestroyPatch
 {
-    private static void Prefix(Mafi.Core.Entities.Dynamic.Vehicle vehicle)
+    private static void Prefix(Vehicle vehicle)
     {
         if (vehicle != null && HeliportRegistrator.HeliProtos.Contains(vehicle.Prototype))
         {

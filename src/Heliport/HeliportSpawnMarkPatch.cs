@@ -6,7 +6,7 @@ using Mafi.Core.Entities.Dynamic;
 
 namespace CargoHelicopter.Heliport
 {
-    [HarmonyLib.HarmonyPatch(typeof(VehicleDepotBase), "TryBuildVehicle")]
+    [HarmonyPatch(typeof(VehicleDepotBase), "TryBuildVehicle")]
     internal static class HeliportSpawnMarkPatch
     {
         internal const float ModelScale = 1f;
@@ -22,10 +22,10 @@ namespace CargoHelicopter.Heliport
             {
                 if (!__result || vehicle == null)
                     return;
-                if (!HeliportRegistrator.HeliProtos.Contains(((DrivingEntity)vehicle).Prototype))
+                if (!HeliportRegistrator.HeliProtos.Contains(vehicle.Prototype))
                     return;
-                HeliApi.MarkFreshSpawn(((Mafi.Core.Entities.Entity)vehicle).Id.Value, DeckTopOffset, LiftTravel);
-                Mafi.Log.Info("[CargoHelicopter] heliport: fresh-spawn marked: heli id=" + ((Mafi.Core.Entities.Entity)vehicle).Id.Value);
+                HeliApi.MarkFreshSpawn(vehicle.Id.Value, DeckTopOffset, LiftTravel);
+                Mafi.Log.Info("[CargoHelicopter] heliport: fresh-spawn marked: heli id=" + vehicle.Id.Value);
             }
             catch (Exception ex)
             {

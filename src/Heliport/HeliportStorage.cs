@@ -387,9 +387,9 @@ namespace CargoHelicopter.Heliport
             if (terrain == null) return false;
             try
             {
-                var tile2f = new Mafi.Tile2f(Mafi.Fix32.FromFloat(w.x * 0.5f),
-                                             Mafi.Fix32.FromFloat(w.z * 0.5f));
-                Mafi.Tile2i t = tile2f.Tile2i;
+                var tile2f = new Tile2f(Fix32.FromFloat(w.x * 0.5f),
+                                        Fix32.FromFloat(w.z * 0.5f));
+                Tile2i t = tile2f.Tile2i;
                 if (!terrain.IsValidCoord(t)) return false;          // ocean / world edge
                 if (occupancy != null && occupancy.IsOccupiedAt(terrain.GetTileIndex(t)))
                     return false;                                     // building / cargo
@@ -466,8 +466,8 @@ namespace CargoHelicopter.Heliport
             {
                 try
                 {
-                    var t = new Mafi.Tile2f(Mafi.Fix32.FromFloat(w.x * 0.5f),
-                                          Mafi.Fix32.FromFloat(w.z * 0.5f)).Tile2i;
+                    var t = new Tile2f(Fix32.FromFloat(w.x * 0.5f),
+                                       Fix32.FromFloat(w.z * 0.5f)).Tile2i;
                     if (!terrain.IsValidCoord(t)) return false;      // ocean / edge
                     if (occupancy.IsOccupiedAt(terrain.GetTileIndex(t))) return false;
                 }
@@ -588,8 +588,8 @@ namespace CargoHelicopter.Heliport
             if (h.HasDrive && (h.DriveTgt - world).sqrMagnitude < 2f * 2f) return;
             try
             {
-                truck.SetDrivingTarget(new Mafi.Tile2f(Mafi.Fix32.FromFloat(world.x * 0.5f),
-                    Mafi.Fix32.FromFloat(world.z * 0.5f)), true);
+                truck.SetDrivingTarget(new Tile2f(Fix32.FromFloat(world.x * 0.5f),
+                    Fix32.FromFloat(world.z * 0.5f)), true);
                 h.DriveTgt = world;
                 h.HasDrive = true;
             }
