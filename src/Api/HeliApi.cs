@@ -1,14 +1,13 @@
 using System;
 using System.Collections.Concurrent;
 using UnityEngine;
-using Val = UnityEngine.Vector3;
 
 namespace CargoHelicopter.Api
 {
     public static class HeliApi
     {
-        private static readonly ConcurrentDictionary<int, Val> s_pads
-            = new ConcurrentDictionary<int, Val>();
+        private static readonly ConcurrentDictionary<int, Vector3> s_pads
+            = new ConcurrentDictionary<int, Vector3>();
         private static readonly ConcurrentDictionary<int, int> s_states
             = new ConcurrentDictionary<int, int>();
         private static readonly ConcurrentDictionary<int, Vector2> s_freshSpawns
@@ -16,20 +15,20 @@ namespace CargoHelicopter.Api
 
         // Last reported world position of the vehicle, stamped with
         // Environment.TickCount so readers can reject stale values.
-        private static readonly ConcurrentDictionary<int, Val> s_worldPos
-            = new ConcurrentDictionary<int, Val>();
+        private static readonly ConcurrentDictionary<int, Vector3> s_worldPos
+            = new ConcurrentDictionary<int, Vector3>();
         private static readonly ConcurrentDictionary<int, int> s_worldStamp
             = new ConcurrentDictionary<int, int>();
-        private static readonly ConcurrentDictionary<int, Val> s_visualWorldPos
-            = new ConcurrentDictionary<int, Val>();
+        private static readonly ConcurrentDictionary<int, Vector3> s_visualWorldPos
+            = new ConcurrentDictionary<int, Vector3>();
         private static readonly ConcurrentDictionary<int, int> s_visualWorldStamp
             = new ConcurrentDictionary<int, int>();
-        private static readonly ConcurrentDictionary<int, Val> s_hoistWorldPos
-            = new ConcurrentDictionary<int, Val>();
+        private static readonly ConcurrentDictionary<int, Vector3> s_hoistWorldPos
+            = new ConcurrentDictionary<int, Vector3>();
         private static readonly ConcurrentDictionary<int, int> s_hoistWorldStamp
             = new ConcurrentDictionary<int, int>();
-        private static readonly ConcurrentDictionary<int, Val> s_attachmentWorldPos
-            = new ConcurrentDictionary<int, Val>();
+        private static readonly ConcurrentDictionary<int, Vector3> s_attachmentWorldPos
+            = new ConcurrentDictionary<int, Vector3>();
         private static readonly ConcurrentDictionary<int, int> s_attachmentWorldStamp
             = new ConcurrentDictionary<int, int>();
         private static readonly ConcurrentDictionary<int, AttachmentOffsetSample> s_attachmentRootOffset
@@ -55,8 +54,8 @@ namespace CargoHelicopter.Api
         private static readonly ConcurrentDictionary<int, Quaternion> s_cargoDropRotation
             = new ConcurrentDictionary<int, Quaternion>();
         // Cargo drop target; only X and Z are validated when it is set.
-        private static readonly ConcurrentDictionary<int, Val> s_cargoDropTarget
-            = new ConcurrentDictionary<int, Val>();
+        private static readonly ConcurrentDictionary<int, Vector3> s_cargoDropTarget
+            = new ConcurrentDictionary<int, Vector3>();
         private static readonly ConcurrentDictionary<int, byte> s_managed
             = new ConcurrentDictionary<int, byte>();
         private static readonly ConcurrentDictionary<int, byte> s_jobHeld
@@ -77,7 +76,7 @@ namespace CargoHelicopter.Api
             public bool PayloadHidden;
         }
 
-        public static readonly Val LandHere = new Val(float.NaN, float.NaN, float.NaN);
+        public static readonly Vector3 LandHere = new Vector3(float.NaN, float.NaN, float.NaN);
 
         public const int ApiVersion = 1;
 
@@ -323,7 +322,7 @@ namespace CargoHelicopter.Api
         public static bool SetLandingClearance(int vehicleId, float padX, float padY, float padZ)
         {
             if (vehicleId < 0) return false;
-            s_pads[vehicleId] = new Val(padX, padY, padZ);
+            s_pads[vehicleId] = new Vector3(padX, padY, padZ);
             return true;
         }
 
@@ -339,7 +338,7 @@ namespace CargoHelicopter.Api
         public static bool ClearLandingClearance(int vehicleId)
             => s_pads.TryRemove(vehicleId, out _);
 
-        internal static bool IsLandHere(Val pad) => float.IsNaN(pad.x);
+        internal static bool IsLandHere(Vector3 pad) => float.IsNaN(pad.x);
 
         public static int GetLandingState(int vehicleId)
             => s_states.TryGetValue(vehicleId, out int s) ? s : NotAHelicopter;
@@ -352,7 +351,7 @@ namespace CargoHelicopter.Api
         {
             // Prefer the visual position if it was reported within 500 ms,
             // otherwise fall back to the simulated one if reported within 2 s.
-            if (s_visualWorldPos.TryGetValue(vehicleId, out Val p) &&
+            if (s_visualWorldPos.TryGetValue(vehicleId, out Vector3 p) &&
                 s_visualWorldStamp.TryGetValue(vehicleId, out int t) &&
                 unchecked((uint)(Environment.TickCount - t)) <= 500u)
             {
@@ -374,7 +373,7 @@ namespace CargoHelicopter.Api
             return false;
         }
 
-        internal static bool TryGetPad(int vehicleId, out Val pad)
+        internal static bool TryGetPad(int vehicleId, out Vector3 pad)
             => s_pads.TryGetValue(vehicleId, out pad);
 
         internal static void ReportState(int vehicleId, int state)
@@ -382,14 +381,14 @@ namespace CargoHelicopter.Api
             if (vehicleId >= 0) s_states[vehicleId] = state;
         }
 
-        internal static void ReportWorldPos(int vehicleId, Val pos)
+        internal static void ReportWorldPos(int vehicleId, Vector3 pos)
         {
             if (vehicleId < 0) return;
             s_worldPos[vehicleId] = pos;
             s_worldStamp[vehicleId] = Environment.TickCount;
         }
 
-        internal static void ReportVisualWorldPos(int vehicleId, Val pos)
+        internal static void ReportVisualWorldPos(int vehicleId, Vector3 pos)
         {
             if (vehicleId < 0) return;
             s_visualWorldPos[vehicleId] = pos;
@@ -397,14 +396,14 @@ namespace CargoHelicopter.Api
         }
 
         // World position of the hoist point; readers accept it for 750 ms.
-        internal static void ReportHoistWorldPos(int vehicleId, Val pos)
+        internal static void ReportHoistWorldPos(int vehicleId, Vector3 pos)
         {
             if (vehicleId < 0) return;
             s_hoistWorldPos[vehicleId] = pos;
             s_hoistWorldStamp[vehicleId] = Environment.TickCount;
         }
 
-        internal static bool TryGetHoistWorldPos(int vehicleId, out Val pos)
+        internal static bool TryGetHoistWorldPos(int vehicleId, out Vector3 pos)
         {
             if (s_hoistWorldPos.TryGetValue(vehicleId, out pos) &&
                 s_hoistWorldStamp.TryGetValue(vehicleId, out int t) &&
@@ -415,14 +414,14 @@ namespace CargoHelicopter.Api
         }
 
         // World position of the sling attachment; readers accept it for 750 ms.
-        internal static void ReportAttachmentWorldPos(int vehicleId, Val pos)
+        internal static void ReportAttachmentWorldPos(int vehicleId, Vector3 pos)
         {
             if (vehicleId < 0) return;
             s_attachmentWorldPos[vehicleId] = pos;
             s_attachmentWorldStamp[vehicleId] = Environment.TickCount;
         }
 
-        internal static bool TryGetAttachmentWorldPos(int vehicleId, out Val pos)
+        internal static bool TryGetAttachmentWorldPos(int vehicleId, out Vector3 pos)
         {
             if (s_attachmentWorldPos.TryGetValue(vehicleId, out pos) &&
                 s_attachmentWorldStamp.TryGetValue(vehicleId, out int t) &&
@@ -433,7 +432,7 @@ namespace CargoHelicopter.Api
         }
 
         // Offset of the attachment relative to its root; readers accept it for 750 ms.
-        internal static void ReportAttachmentRootOffset(int vehicleId, Val offset)
+        internal static void ReportAttachmentRootOffset(int vehicleId, Vector3 offset)
         {
             if (vehicleId < 0) return;
             s_attachmentRootOffset[vehicleId] = new AttachmentOffsetSample
@@ -443,7 +442,7 @@ namespace CargoHelicopter.Api
             };
         }
 
-        internal static bool TryGetAttachmentRootOffset(int vehicleId, out Val offset)
+        internal static bool TryGetAttachmentRootOffset(int vehicleId, out Vector3 offset)
         {
             if (s_attachmentRootOffset.TryGetValue(vehicleId, out AttachmentOffsetSample sample) &&
                 unchecked((uint)(Environment.TickCount - sample.Stamp)) <= 750u)
