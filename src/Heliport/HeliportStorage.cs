@@ -91,7 +91,7 @@ namespace CargoHelicopter.Heliport
             return list.ToArray();
         }
 
-        private static Depot D(int depotId)
+        private static Depot GetOrAddDepot(int depotId)
         {
             if (!s_depots.TryGetValue(depotId, out var d))
             {
@@ -192,7 +192,7 @@ namespace CargoHelicopter.Heliport
             HeliFlightPatch.CancelStorageLanding(id);
             if (s_byHeli.TryGetValue(id, out var h))
             {
-                var d = D(h.DepotId);
+                var d = GetOrAddDepot(h.DepotId);
                 if (d.PadOwner == id) d.PadOwner = -1;
                 if (d.DoorOwner == id) d.DoorOwner = -1;
                 d.ReadyForPad.Remove(id);
@@ -210,15 +210,15 @@ namespace CargoHelicopter.Heliport
             ClearAllFlags(id);
             HeliApi.SetSlingHidden(id, false);
             HeliFlightPatch.CancelStorageLanding(id);
-            if (s_byHeli.TryGetValue(id, out var h2))
+            if (s_byHeli.TryGetValue(id, out var h))
             {
-                var d = D(h2.DepotId);
+                var d = GetOrAddDepot(h.DepotId);
                 if (d.PadOwner == id) d.PadOwner = -1;
                 if (d.DoorOwner == id) d.DoorOwner = -1;
                 d.ReadyForPad.Remove(id);
                 d.DepartureQueue.Remove(id);
-                ReleaseHold(id, h2, d);
-                if (h2.YardSlot >= 0) HeliportYard.QueueUnpark(h2.DepotId, h2.YardSlot, id);
+                ReleaseHold(id, h, d);
+                if (h.YardSlot >= 0) HeliportYard.QueueUnpark(h.DepotId, h.YardSlot, id);
                 s_byHeli.Remove(id);
             }
         }
@@ -231,7 +231,7 @@ namespace CargoHelicopter.Heliport
 
         internal static void ReportDoorOpen(int depotId, float open)
         {
-            var d = D(depotId);
+            var d = GetOrAddDepot(depotId);
             d.DoorOpen = open;
             d.DepotUnseen = 0f;
         }
@@ -274,7 +274,7 @@ namespace CargoHelicopter.Heliport
         // ---- RegisterDepot -------------------------------------------------------------
         internal static void RegisterDepot(VehicleDepot depot, Transform root)
         {
-            var d = D(depot.Id.Value);
+            var d = GetOrAddDepot(depot.Id.Value);
             d.Root = root;
             d.Ref = depot;
             d.DepotUnseen = 0f;
@@ -522,8 +522,7 @@ namespace CargoHelicopter.Heliport
                 if (AssignedCount(kv.Key) >= Capacity) continue;
                 Vector3 pad;
                 if (!TryPadWorld(d, out pad)) continue;
-                int hi; Vector3 hw;
-                hi = PickHoldIndex(d, -1, out hw);
+                int hi = PickHoldIndex(d, -1, out Vector3 hw);
                 if (hi < 0) continue;
                 float dx = heliW.x - pad.x, dz = heliW.z - pad.z;
                 float cost = Mathf.Sqrt(dx * dx + dz * dz) / CruiseSpeed
@@ -606,7 +605,7 @@ namespace CargoHelicopter.Heliport
         {
             int id = truck.Id.Value;
             int depotId = depot.Id.Value;
-            var d = D(depotId);
+            var d = GetOrAddDepot(depotId);
             float deckY = root.position.y + HeliportSpawnMarkPatch.MainDeckTopOffset;
             // local -> world transforms (rotation-aware)
             Vector3 padW = root.TransformPoint(new Vector3(PadLocal.x, 0f, PadLocal.z));
@@ -651,7 +650,7 @@ namespace CargoHelicopter.Heliport
                 int port = ScoreAndPick(heliW, truck, out hold, out holdW);
                 if (port < 0) return;
                 s_idleSince.Remove(id);
-                var dp = D(port);
+                var dp = GetOrAddDepot(port);
                 h = new Heli { State = St.FlyingToHolding, DepotId = port, HoldIndex = hold };
                 s_byHeli[id] = h;
                 dp.UsedHold.Add(hold);
@@ -994,18 +993,17 @@ namespace CargoHelicopter.Heliport
                         // Refresh the parked yard attachment to the kind of the next pickup.
                         if (h.YardSlot >= 0 && HeliportYard.IsOwnedBy(depotId, h.YardSlot, id))
                         {
-                            int nk; int np;
-                            np = HeliFlightPatch.TryGetNextPickupKind(id, out nk) ? nk
+                            int nextKind = HeliFlightPatch.TryGetNextPickupKind(id, out int tagged) ? tagged
                                  : HeliFlightPatch.CurrentLoadKind(id);
-                            if (np != h.YardKind)
+                            if (nextKind != h.YardKind)
                             {
                                 Vector3 slotXZ = HeliportYard.SlotWorldXZ(root, d.YardAnchorLocal, h.YardSlot);
                                 float surfaceY = YardBaseSurfaceY(root, d, slotXZ);
                                 if (!float.IsNegativeInfinity(surfaceY))
                                 {
-                                    HeliportYard.QueuePark(depotId, h.YardSlot, id, np,
+                                    HeliportYard.QueuePark(depotId, h.YardSlot, id, nextKind,
                                         new Vector3(slotXZ.x, surfaceY, slotXZ.z), root.rotation, surfaceY);
-                                    h.YardKind = np;
+                                    h.YardKind = nextKind;
                                 }
                             }
                         }
@@ -1192,9 +1190,9 @@ namespace CargoHelicopter.Heliport
         // crossing the building.
         private static float ArrivalSafeY(Depot dep, float deckY)
         {
-            const float ROOF_CLEARANCE_M = 12f;
-            float y = deckY + ROOF_CLEARANCE_M;
-            if (dep.RoofMeasured) y = Mathf.Max(y, dep.RoofMaxY + ROOF_CLEARANCE_M);
+            const float RoofClearance = 12f;
+            float y = deckY + RoofClearance;
+            if (dep.RoofMeasured) y = Mathf.Max(y, dep.RoofMaxY + RoofClearance);
             return y;
         }
 
@@ -1212,7 +1210,7 @@ namespace CargoHelicopter.Heliport
         private static void BeginPadApproach(Heli h, int id, Truck truck, Vector3 padW,
             float deckY)
         {
-            BeginVerticalClearance(h, id, truck, ArrivalSafeY(D(h.DepotId), deckY));
+            BeginVerticalClearance(h, id, truck, ArrivalSafeY(GetOrAddDepot(h.DepotId), deckY));
         }
     }
 }
