@@ -1129,9 +1129,9 @@ namespace CargoHelicopter
             {
                 // Consume depot-removal markers before parking any replacement
                 // request: a replacement queued in the same frame must survive.
-                while (s_clearDepotQ.TryDequeue(out int did))
+                while (s_clearDepotQ.TryDequeue(out int depotId))
                 {
-                    if (did == -1) // global clear: destroy all records
+                    if (depotId == -1) // global clear: destroy all records
                     {
                         foreach (var kv in s_recs) DestroyRoot(kv.Value);
                         foreach (var kv in s_stagedRecs) DestroyRoot(kv.Value);
@@ -1156,7 +1156,7 @@ namespace CargoHelicopter
                     {
                         for (int s = 0; s < Capacity; ++s)
                         {
-                            long k = Key(did, s);
+                            long k = Key(depotId, s);
                             if (s_recs.TryGetValue(k, out var v))
                             {
                                 DestroyRoot(v);
@@ -1169,11 +1169,11 @@ namespace CargoHelicopter
                             }
                             lock (s_lock) { s_live.Remove(k); s_staged.Remove(k); }
                         }
-                        s_pending.RemoveAll(p => p.Key >> 8 == did);
-                        s_handoffPending.RemoveAll(p => p.Key >> 8 == did);
+                        s_pending.RemoveAll(p => p.Key >> 8 == depotId);
+                        s_handoffPending.RemoveAll(p => p.Key >> 8 == depotId);
                         for (int column = 0; column < GroundSlotCount; column++)
                         {
-                            s_columnOrder.Remove(ColumnKey(did, column));
+                            s_columnOrder.Remove(ColumnKey(depotId, column));
                         }
                     }
                 }
@@ -1181,53 +1181,53 @@ namespace CargoHelicopter
                 // Unpark always wins its queue race against a stale build
                 // request. A newer park/unpark generation has already become
                 // authoritative and must not be mistaken for docked truth.
-                while (s_unparkQ.TryDequeue(out var uk))
+                while (s_unparkQ.TryDequeue(out var unpark))
                 {
                     try
                     {
                         long columnKey = ColumnKey(
-                            (int)(uk.Key >> 8), (int)(uk.Key & 0xff));
+                            (int)(unpark.Key >> 8), (int)(unpark.Key & 0xff));
                         lock (s_lock)
                         {
                             bool current = s_generationBySlot.TryGetValue(
-                                    uk.Key, out ulong activeGeneration)
-                                && activeGeneration == uk.Generation
-                                && (uk.HeliId < 0
+                                    unpark.Key, out ulong activeGeneration)
+                                && activeGeneration == unpark.Generation
+                                && (unpark.HeliId < 0
                                     || (s_ownerBySlot.TryGetValue(
-                                            uk.Key, out int owner)
-                                        && owner == uk.HeliId));
+                                            unpark.Key, out int owner)
+                                        && owner == unpark.HeliId));
                             if (!current)
                             {
                                 if (s_unparkPendingGeneration
-                                        .TryGetValue(uk.Key, out ulong pending)
-                                    && pending == uk.Generation)
+                                        .TryGetValue(unpark.Key, out ulong pending)
+                                    && pending == unpark.Generation)
                                 {
-                                    s_unparkPendingGeneration.Remove(uk.Key);
+                                    s_unparkPendingGeneration.Remove(unpark.Key);
                                 }
                                 continue;
                             }
-                            if (s_recs.TryGetValue(uk.Key, out var v))
+                            if (s_recs.TryGetValue(unpark.Key, out var v))
                             {
                                 DestroyRoot(v);
-                                s_recs.Remove(uk.Key);
+                                s_recs.Remove(unpark.Key);
                             }
-                            if (s_stagedRecs.TryGetValue(uk.Key, out var staged))
+                            if (s_stagedRecs.TryGetValue(unpark.Key, out var staged))
                             {
                                 DestroyRoot(staged);
-                                s_stagedRecs.Remove(uk.Key);
+                                s_stagedRecs.Remove(unpark.Key);
                             }
                             s_pending.RemoveAll(p =>
-                                p.Key == uk.Key
-                                && (uk.HeliId < 0 || p.HeliId == uk.HeliId));
+                                p.Key == unpark.Key
+                                && (unpark.HeliId < 0 || p.HeliId == unpark.HeliId));
                             s_handoffPending.RemoveAll(p =>
-                                p.Key == uk.Key
-                                && (uk.HeliId < 0 || p.HeliId == uk.HeliId));
+                                p.Key == unpark.Key
+                                && (unpark.HeliId < 0 || p.HeliId == unpark.HeliId));
                             if (s_columnOrder.TryGetValue(
                                     columnKey, out var ordered))
                             {
-                                ordered.Remove(uk.Key);
+                                ordered.Remove(unpark.Key);
                             }
-                            ReleaseLeaseLocked(uk.Key);
+                            ReleaseLeaseLocked(unpark.Key);
                             ReflowColumn(columnKey);
                         }
                     }
@@ -1239,17 +1239,17 @@ namespace CargoHelicopter
                         lock (s_lock)
                         {
                             if (s_unparkPendingGeneration
-                                    .TryGetValue(uk.Key, out ulong pending)
-                                && pending == uk.Generation)
+                                    .TryGetValue(unpark.Key, out ulong pending)
+                                && pending == unpark.Generation)
                             {
-                                s_unparkPendingGeneration.Remove(uk.Key);
+                                s_unparkPendingGeneration.Remove(unpark.Key);
                             }
-                            s_buildFailed.Add(uk.Key);
+                            s_buildFailed.Add(unpark.Key);
                         }
                         Mafi.Log.Warning(
                             "[CargoHelicopter] yard unpark failed for depot="
-                            + (uk.Key >> 8)
-                            + " slot=" + (uk.Key & 0xff)
+                            + (unpark.Key >> 8)
+                            + " slot=" + (unpark.Key & 0xff)
                             + ": " + unparkEx.Message);
                     }
                 }
@@ -1494,9 +1494,9 @@ namespace CargoHelicopter
             for (int r = 0; r < renderers.Length; r++)
             {
                 if (renderers[r] == null) { continue; }
-                var sms = renderers[r].sharedMaterials;
-                for (int m = 0; m < sms.Length; m++)
-                { if (sms[m] != null) { UnityEngine.Object.Destroy(sms[m]); } }
+                var materials = renderers[r].sharedMaterials;
+                for (int m = 0; m < materials.Length; m++)
+                { if (materials[m] != null) { UnityEngine.Object.Destroy(materials[m]); } }
             }
             UnityEngine.Object.Destroy(v.Root);
         }
@@ -1772,36 +1772,36 @@ namespace CargoHelicopter
                 m.transform.localRotation = d.LRot;
                 m.transform.localScale = d.LScale;
                 m.AddComponent<MeshFilter>().sharedMesh = d.Mesh;
-                var mrr = m.AddComponent<MeshRenderer>();
+                var meshRenderer = m.AddComponent<MeshRenderer>();
                 var mats = new Material[d.Mats.Length];
                 for (int j = 0; j < d.Mats.Length; j++)
                 {
                     mats[j] = d.Mats[j] != null ? new Material(d.Mats[j]) : null;
                     if (mats[j] != null) { anyMaterial = true; }
                 }
-                mrr.sharedMaterials = mats;
-                renderers.Add(mrr);
+                meshRenderer.sharedMaterials = mats;
+                renderers.Add(meshRenderer);
             }
             if (!anyMaterial)
             {
                 UnityEngine.Object.Destroy(root);
                 return false;
             }
-            var bnd = renderers[0].bounds;
+            var bounds = renderers[0].bounds;
             for (int r = 1; r < renderers.Count; r++)
-            { bnd.Encapsulate(renderers[r].bounds); }
+            { bounds.Encapsulate(renderers[r].bounds); }
             int slot = (int)(p.Key & 0xff);
             int depotId = (int)(p.Key >> 8);
             // Seat the bounds' bottom on the reported surface, centred on the
             // slot position in XZ.
             float slotY = p.SurfaceY + SeatClearance;
             var suppliedPosition = new Vector3(
-                p.Pos.x - bnd.center.x,
-                slotY - bnd.min.y,
-                p.Pos.z - bnd.center.z);
+                p.Pos.x - bounds.center.x,
+                slotY - bounds.min.y,
+                p.Pos.z - bounds.center.z);
             root.transform.position += suppliedPosition;
-            bnd.center += suppliedPosition;
-            float height = bnd.size.y;
+            bounds.center += suppliedPosition;
+            float height = bounds.size.y;
             float top = slotY + height;
             vis = new YardVisual
             {
@@ -1820,9 +1820,9 @@ namespace CargoHelicopter
                 " slot=" + slot +
                 " kind=" + p.Kind +
                 " surfaceY=" + p.SurfaceY.ToString("F2") +
-                " boundsCenterXZ=(" + bnd.center.x.ToString("F2") +
-                "," + bnd.center.z.ToString("F2") + ")" +
-                " boundsMinY=" + bnd.min.y.ToString("F2") +
+                " boundsCenterXZ=(" + bounds.center.x.ToString("F2") +
+                "," + bounds.center.z.ToString("F2") + ")" +
+                " boundsMinY=" + bounds.min.y.ToString("F2") +
                 " topY=" + top.ToString("F2"));
             return true;
         }
