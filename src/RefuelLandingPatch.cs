@@ -23,8 +23,7 @@ namespace CargoHelicopter {
 
 		static bool Prefix(object __instance, ref bool __result) {
 			try {
-				object veh;
-				int id = HeliIdOf(__instance, out veh);
+				int id = HeliIdOf(__instance, out _);
 				if (id < 0) return true;                                      // not our truck (conservative: vanilla)
 				if (Api.HeliApi.IsManaged(id)) return true;                   // managed-AI client: vanilla, NEVER a clearance
 				if (Api.HeliApi.GetLandingState(id) == 0 && !Api.HeliApi.HasClearance(id))
@@ -40,9 +39,8 @@ namespace CargoHelicopter {
 		static void Postfix(object __instance, bool __result) {
 			try {
 				if (__result) return;                                   // still waiting
-				object veh;
-				int id = HeliIdOf(__instance, out veh);
-				if (id >= 0) { Api.HeliApi.ClearLandingClearance(id); int _; s_grantStamp.TryRemove(id, out _); }
+				int id = HeliIdOf(__instance, out _);
+				if (id >= 0) { Api.HeliApi.ClearLandingClearance(id); s_grantStamp.TryRemove(id, out _); }
 			} catch { }
 		}
 

@@ -55,7 +55,7 @@ public class LegacyHeliportRegistrator : IModData
     private static string[] BuildLegacyLayoutRows()
     {
         string[] rows = new string[32];
-        StringBuilder sb = new StringBuilder(18 * 6);
+        StringBuilder sb = new StringBuilder(36 * 3);
         for (int y = 0; y < 32; y++)
         {
             sb.Length = 0;
