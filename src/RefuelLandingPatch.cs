@@ -23,7 +23,7 @@ namespace CargoHelicopter {
 
 		static bool Prefix(object __instance, ref bool __result) {
 			try {
-				int id = HeliIdOf(__instance, out _);
+				int id = HeliIdOf(__instance);
 				if (id < 0) return true;                                      // not our truck (conservative: vanilla)
 				if (Api.HeliApi.IsManaged(id)) return true;                   // managed-AI client: vanilla, NEVER a clearance
 				if (Api.HeliApi.GetLandingState(id) == 0 && !Api.HeliApi.HasClearance(id))
@@ -39,7 +39,7 @@ namespace CargoHelicopter {
 		static void Postfix(object __instance, bool __result) {
 			try {
 				if (__result) return;                                   // still waiting
-				int id = HeliIdOf(__instance, out _);
+				int id = HeliIdOf(__instance);
 				if (id >= 0) { Api.HeliApi.ClearLandingClearance(id); s_grantStamp.TryRemove(id, out _); }
 			} catch { }
 		}
@@ -57,10 +57,9 @@ namespace CargoHelicopter {
 			}
 		}
 
-		static int HeliIdOf(object job, out object vehicle) {
-			vehicle = null;
+		static int HeliIdOf(object job) {
 			if (s_vehicleP == null) s_vehicleP = AccessTools.Property(s_type, "Vehicle");
-			vehicle = s_vehicleP?.GetValue(job);
+			var vehicle = s_vehicleP?.GetValue(job);
 			if (vehicle == null) return -1;
 			var protoP = AccessTools.Property(vehicle.GetType(), "Prototype");
 			if (protoP == null || !HeliFlightPatch.IsHeliProto(protoP.GetValue(vehicle))) return -1;   // only trucks the flight patch claims
